@@ -1,5 +1,9 @@
 using System;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
+
+using com.sap.nw.nwbc.util.win32;
 
 using Xunit;
 
@@ -35,6 +39,49 @@ namespace NWbcBrowserHost.Tests
             _host.Form.Invoke(new Action(() => other.Focus()));
             Assert.True(HostProcess.WaitFor(() => _host.Count("FocusLost " + browser.Handle) == 1));
             Assert.Equal(1, _host.Count("FocusReceived"));
+        }
+
+        [Fact]
+        public void FunctionKeyIsReportedOnceAsGestureAndPlainKeyNever()
+        {
+            _host.Send((int)WM.KEYDOWN, Keys.F5);
+            _host.Send((int)WM.KEYDOWN, Keys.F5);
+            _host.Send((int)WM.KEYDOWN, Keys.A);
+            Assert.True(HostProcess.WaitFor(() => _host.Count("InputGesture F5 F5") == 1));
+            Thread.Sleep(300);
+            Assert.Single(Regex.Matches(_host.Events.ToString(), "InputGesture"));
+        }
+
+        [Fact]
+        public void ReleasedAltOrF10IsEatenAsMenuShortcut()
+        {
+            Assert.True(_host.Send((int)WM.SYSKEYUP, Keys.Menu));
+            Assert.True(_host.Send((int)WM.SYSKEYUP, Keys.F10));
+            Assert.False(_host.Send((int)WM.SYSKEYUP, Keys.A));
+            Assert.Equal(2, _host.Count("MenuShortcut"));
+        }
+
+        [Fact]
+        public void ClicksInOneIntervalAreReportedAsOneUserInteraction()
+        {
+            Thread.Sleep(1100); // lets the activity of earlier tests be reported first
+            _host.ClearEvents();
+            _host.Send((int)WM.LBUTTONDOWN, Keys.None);
+            _host.Send((int)WM.RBUTTONDOWN, Keys.None);
+            Assert.True(HostProcess.WaitFor(() => _host.Count("UserInteraction") == 1));
+            Thread.Sleep(1100);
+            Assert.Equal(1, _host.Count("UserInteraction"));
+        }
+
+        [Fact]
+        public void TabIsHandledWhenTheParentTakesTheFocus()
+        {
+            _host.Parent.TakesFocusOnTabOut = true;
+            Assert.True(_host.Send((int)WM.KEYDOWN, Keys.Tab));
+            _host.Parent.TakesFocusOnTabOut = false;
+            Assert.False(_host.Send((int)WM.KEYDOWN, Keys.Tab));
+            Assert.Equal(1, _host.Count("TabOut True: True"));
+            Assert.Equal(1, _host.Count("TabOut True: False"));
         }
     }
 }
