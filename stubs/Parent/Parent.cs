@@ -32,7 +32,7 @@ namespace com.sap.nw.nwbc.browser.externalhost.parent
         public override object InitializeLifetimeService() => null;
 
         /// <summary>
-        /// Starts the host with the pipe handle and the given arguments. Mono closes inherited
+        /// What starts the host with the pipe handle and the given arguments. Mono closes inherited
         /// handles, so the host's pipe end is descriptor 3, the parent's redirected standard
         /// output moved there by a shell; the host's own standard output goes to standard error.
         /// </summary>
