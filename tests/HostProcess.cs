@@ -50,6 +50,8 @@ namespace NWbcBrowserHost.Tests
             return SpinWait.SpinUntil(condition, milliseconds);
         }
 
+        public int Count(string line) => Count(Events, line);
+
         public static int Count(StringWriter events, string line)
         {
             lock (events)

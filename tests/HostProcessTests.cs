@@ -32,12 +32,12 @@ namespace NWbcBrowserHost.Tests
             using (var host = new HostProcess("slow", HostProcess.ParentId, TestBrowserCtrl.Name, "", "1"))
             {
                 Assert.True(host.Browser.Reset());
-                Assert.True(HostProcess.WaitFor(() => HostProcess.Count(host.Events, "UiUnblocked") == 1), host.Events.ToString());
-                Assert.Equal(1, HostProcess.Count(host.Events, "UiBlocked"));
+                Assert.True(HostProcess.WaitFor(() => host.Count("UiUnblocked") == 1), host.Events.ToString());
+                Assert.Equal(1, host.Count("UiBlocked"));
 
                 host.Browser.IsRequestingBasicAuthenticationCredentials = true;
                 Assert.True(host.Browser.Reset());
-                Assert.False(HostProcess.WaitFor(() => HostProcess.Count(host.Events, "UiBlocked") > 1, 1000));
+                Assert.False(HostProcess.WaitFor(() => host.Count("UiBlocked") > 1, 1000));
             }
         }
 

@@ -13,9 +13,9 @@ namespace NWbcBrowserHost.Tests
     /// <summary>
     /// The host's Main run on an STA thread of the test process, with a pipe of the test's own;
     /// the test is the parent and finds the form by the remote browser's window handle. One
-    /// such host serves all tests of its class: Mono posts the quit message that ends a message loop
-    /// to the thread that first used Windows Forms, so a second loop on another thread would not
-    /// end. Its thread is a background thread that ends with the test process.
+    /// such host serves all tests of its class: Mono posts the quit message that ends a message
+    /// loop to the thread that first used Windows Forms, so a second loop on another thread
+    /// would not end. Its thread is a background thread that ends with the test process.
     /// </summary>
     public sealed class InProcessHost
     {
