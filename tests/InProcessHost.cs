@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -50,6 +51,17 @@ namespace NWbcBrowserHost.Tests
                 var msg = Message.Create(Form.Handle, message, (IntPtr)key, IntPtr.Zero);
                 return ((IMessageFilter)Form).PreFilterMessage(ref msg) || Form.PreProcessMessage(ref msg);
             }));
+        }
+
+        /// <summary>
+        /// Hands a key message to the form's ProcessCmdKey with modifiers held, as
+        /// PreProcessMessage does with the keyboard's state, which a test cannot set.
+        /// </summary>
+        public void SendHeld(int message, Keys key, Keys modifiers)
+        {
+            Form.Invoke(new Action(() => typeof(Form)
+                .GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(Form, new object[] { Message.Create(Form.Handle, message, (IntPtr)key, IntPtr.Zero), key | modifiers })));
         }
 
         public int Count(string line) => HostProcess.Count(Events, line);

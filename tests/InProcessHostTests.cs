@@ -42,11 +42,12 @@ namespace NWbcBrowserHost.Tests
         }
 
         [Fact]
-        public void FunctionKeyIsReportedOnceAsGestureAndPlainKeyNever()
+        public void FunctionKeyIsReportedOnceAsGestureAndPlainKeyOrLoneAltNever()
         {
             _host.Send((int)WM.KEYDOWN, Keys.F5);
             _host.Send((int)WM.KEYDOWN, Keys.F5);
             _host.Send((int)WM.KEYDOWN, Keys.A);
+            _host.SendHeld((int)WM.SYSKEYDOWN, Keys.Menu, Keys.Alt);
             Assert.True(HostProcess.WaitFor(() => _host.Count("InputGesture F5 F5") == 1));
             Thread.Sleep(300);
             Assert.Single(Regex.Matches(_host.Events.ToString(), "InputGesture"));

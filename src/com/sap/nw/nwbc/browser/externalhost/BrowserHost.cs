@@ -30,7 +30,7 @@ namespace com.sap.nw.nwbc.browser.externalhost
             Keys.LControlKey,
             Keys.RControlKey,
             Keys.ControlKey,
-            Keys.Alt,
+            Keys.Menu,
             Keys.LShiftKey,
             Keys.RShiftKey,
             Keys.ShiftKey,
