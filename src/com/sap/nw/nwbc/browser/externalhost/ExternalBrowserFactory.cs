@@ -51,7 +51,7 @@ namespace com.sap.nw.nwbc.browser.externalhost
                 // A null classDesc throws here. The exception is caught without logging because
                 // create is still null, and the call falls through to the IE fallback.
                 if (create == null) // fallback to basic search
-                    create = GetTypeToCreate(classDesc.ToLowerInvariant());
+                    create = GetTypeToCreate(classDescArray[0].ToLowerInvariant());
 
                 if (create != null)
                 {
