@@ -239,10 +239,10 @@ namespace com.sap.nw.nwbc.browser.externalhost
                         {
                             Process parentProcess = Process.GetProcessById(parentProcessId);
 
+                            Exception pulseCheckException = null;
+
                             while (!parentProcess.HasExited && !normalExit)
                             {
-                                Exception pulseCheckException = null;
-
                                 try
                                 {
                                     // A debugger or a pending basic-auth credentials request never
