@@ -156,7 +156,7 @@ namespace com.sap.nw.nwbc.browser.externalhost
                         int focusTrials = 0;
 
                         // ensure focus management works
-                        System.Windows.Forms.Timer focusObserverTimer = new System.Windows.Forms.Timer { Tag = "Focus Observer", Interval = (int)33.333333333 };
+                        System.Windows.Forms.Timer focusObserverTimer = new System.Windows.Forms.Timer { Tag = "Focus Observer", Interval = 33 };
                         Exception previousfocusObserverTimerException = null;
                         focusObserverTimer.Tick += (sender, eventArgs) =>
                         {
@@ -386,7 +386,7 @@ namespace com.sap.nw.nwbc.browser.externalhost
         }
 
         /// <summary>
-        /// Gives the logger up to 120 to flush before the process goes down.
+        /// Gives the logger up to 120 ms to flush before the process goes down.
         /// </summary>
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
