@@ -33,7 +33,7 @@ namespace com.sap.nw.nwbc.browser.externalhost
         public IWebBrowserCtrl CreateBrowser(string classDesc)
         {
             IWebBrowserCtrl instance = null;
-            Type create = null;
+            Type typeToCreate = null;
 
             string[] classDescArray = classDesc?.Split('|');
             if (classDescArray != null && classDescArray.Length == 2)
@@ -41,7 +41,7 @@ namespace com.sap.nw.nwbc.browser.externalhost
                 try
                 {
                     // load browser type from assembly
-                    create = Assembly.Load(classDescArray[1])?.GetType(classDescArray[0]);
+                    typeToCreate = Assembly.Load(classDescArray[1])?.GetType(classDescArray[0]);
                 }
                 catch { }
             }
@@ -49,18 +49,18 @@ namespace com.sap.nw.nwbc.browser.externalhost
             try
             {
                 // A null classDesc throws here. The exception is caught without logging because
-                // create is still null, and the call falls through to the IE fallback.
-                if (create == null) // fallback to basic search
-                    create = GetTypeToCreate(classDescArray[0].ToLowerInvariant());
+                // typeToCreate is still null, and the call falls through to the IE fallback.
+                if (typeToCreate == null) // fallback to basic search
+                    typeToCreate = GetTypeToCreate(classDescArray[0].ToLowerInvariant());
 
-                if (create != null)
+                if (typeToCreate != null)
                 {
-                    instance = Activator.CreateInstance(create) as IWebBrowserCtrl;
+                    instance = Activator.CreateInstance(typeToCreate) as IWebBrowserCtrl;
                 }
             }
             catch (Exception e)
             {
-                if (create != null)
+                if (typeToCreate != null)
                 {
                     Log<Ambits.Browser>.Warn(e.Message + "\nNot able to create an instance of the browser class: " + classDesc);
                 }
@@ -83,13 +83,13 @@ namespace com.sap.nw.nwbc.browser.externalhost
         {
             LoadAssembliesAndGetTypes();
 
-            foreach (var KeyVal in _browsers)
+            foreach (var browser in _browsers)
             {
                 // Substring match on lower-cased type names; the first entry in dictionary order
                 // wins.
-                if (KeyVal.Key.Contains(browserName))
+                if (browser.Key.Contains(browserName))
                 {
-                    return KeyVal.Value;
+                    return browser.Value;
                 }
             }
             return null;
